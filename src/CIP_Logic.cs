@@ -497,10 +497,8 @@ namespace TorviMex.Samples.CIP
             if (qtyRun + a_act.RemainingQty > cipQty)
             {
                 InternalActivity lastAct = GetLastScheduledActivity(a_res);
-                // Unlike the duration check, the gap is measured from the end of the last job's
-                // run phase, not from its scheduled end.
                 TimeSpan availCap = a_res.ResourceCapacityIntervals
-                    .GetTotalSchedulableCapacityBetweenDates(lastAct.ScheduledEndOfRunDate, new DateTime(a_simulationClock));
+                    .GetTotalSchedulableCapacityBetweenDates(lastAct.ScheduledEndDate, new DateTime(a_simulationClock));
                 if (availCap >= cipDuration)
                 {
                     return true;
